@@ -1,0 +1,41 @@
+﻿# GpuMemTool 主脚本（由启动器 GpuMemTool.exe 释放并执行）
+# ------------------------------------------------------------------
+# 需兼容 Windows PowerShell 5.1。
+#   -SelfTest   列出 GPU Compute 进程后退出（自检）
+#   -KillPid n  终止指定的 GPU Compute 进程
+#   无参数       显示窗口
+#   -Elevated   启动器的内部标记，始终传入
+param(
+    [switch]$Elevated,
+    [switch]$SelfTest,
+    [int]$KillPid
+)
+
+$ErrorActionPreference = 'Stop'
+$Title = 'GPU 显存释放工具'
+
+# 通过 nvidia-smi 查询 GPU Compute 进程，每行一个：pid, 进程名, 已用显存(MiB)
+function Get-GpuComputeProcesses {
+    $lines = & nvidia-smi --query-compute-apps=pid,process_name,used_memory --format=csv,noheader,nounits
+    if ($LASTEXITCODE -ne 0) { throw "nvidia-smi 执行失败（退出码 $LASTEXITCODE）" }
+    foreach ($line in $lines) {
+        # 进程名里可能含逗号，只按首尾两个逗号切分
+        if ($line -match '^\s*(\d+)\s*,\s*(.*?)\s*,\s*([^,]*?)\s*$') {
+            # WDDM 模式下显存一栏可能是 [N/A]，原样保留
+            [pscustomobject]@{ Pid = [int]$Matches[1]; Name = $Matches[2]; MiB = $Matches[3] }
+        }
+    }
+}
+
+if ($SelfTest) {
+    try {
+        $procs = @(Get-GpuComputeProcesses)
+    } catch {
+        [Console]::Error.WriteLine('自检失败：' + $_.Exception.Message)
+        exit 1
+    }
+    foreach ($p in $procs) { Write-Output ('PID {0}  {1}  {2} MiB' -f $p.Pid, $p.Name, $p.MiB) }
+    Write-Output ('自检通过：共 {0} 个 GPU Compute 进程' -f $procs.Count)
+    exit 0
+}
+
