@@ -27,6 +27,14 @@ function Get-GpuComputeProcesses {
     }
 }
 
+# 终止一个 GPU Compute 进程，返回被终止进程的信息；不在列表中或终止失败时抛出异常
+function Stop-GpuComputeProcess([int]$ProcessId) {
+    $target = Get-GpuComputeProcesses | Where-Object { $_.Pid -eq $ProcessId } | Select-Object -First 1
+    if (-not $target) { throw "PID $ProcessId 不是 GPU Compute 进程" }
+    Stop-Process -Id $ProcessId -Force
+    $target
+}
+
 if ($SelfTest) {
     try {
         $procs = @(Get-GpuComputeProcesses)
@@ -36,6 +44,17 @@ if ($SelfTest) {
     }
     foreach ($p in $procs) { Write-Output ('PID {0}  {1}  {2} MiB' -f $p.Pid, $p.Name, $p.MiB) }
     Write-Output ('自检通过：共 {0} 个 GPU Compute 进程' -f $procs.Count)
+    exit 0
+}
+
+if ($PSBoundParameters.ContainsKey('KillPid')) {
+    try {
+        $p = Stop-GpuComputeProcess $KillPid
+    } catch {
+        [Console]::Error.WriteLine($_.Exception.Message)
+        exit 1
+    }
+    Write-Output ('已结束进程 PID {0}（{1}），释放显存 {2} MiB' -f $p.Pid, $p.Name, $p.MiB)
     exit 0
 }
 

@@ -42,5 +42,13 @@ check "内容变化时重新写入" cmp -s "$script" src/GpuMemTool.ps1
 PATH="$tmp/nosmi:$tools:/usr/bin:/bin" mono "$exe" -SelfTest > "$tmp/out" 2>&1; rc=$?
 check "没有 nvidia-smi 时自检退出码 1" [ $rc -eq 1 ]
 
+run -KillPid $other; rc=$?
+check "-KillPid 非 GPU 进程被拒绝" [ $rc -ne 0 ]
+check "非 GPU 进程仍在运行" alive $other
+run -KillPid $gpu; rc=$?
+check "-KillPid GPU 进程退出码 0" [ $rc -eq 0 ]
+sleep 0.5
+check "GPU 进程已结束" gone $gpu
+
 echo "$passed passed, $failed failed"
 [ $failed -eq 0 ]
