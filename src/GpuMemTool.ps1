@@ -35,6 +35,68 @@ function Stop-GpuComputeProcess([int]$ProcessId) {
     $target
 }
 
+function Show-MainWindow {
+    Add-Type -AssemblyName System.Windows.Forms
+    Add-Type -AssemblyName System.Drawing
+
+    $form = New-Object System.Windows.Forms.Form
+    $form.Text = $Title
+    $form.Size = New-Object System.Drawing.Size(620, 400)
+    $form.StartPosition = 'CenterScreen'
+
+    $list = New-Object System.Windows.Forms.ListView
+    $list.View = 'Details'
+    $list.FullRowSelect = $true
+    $list.Dock = 'Fill'
+    [void]$list.Columns.Add('PID', 80)
+    [void]$list.Columns.Add('进程名', 380)
+    [void]$list.Columns.Add('显存 (MiB)', 110)
+
+    $panel = New-Object System.Windows.Forms.FlowLayoutPanel
+    $panel.Dock = 'Bottom'
+    $panel.Height = 40
+    $panel.FlowDirection = 'RightToLeft'
+    $btnKill = New-Object System.Windows.Forms.Button
+    $btnKill.Text = '结束选中进程'
+    $btnKill.AutoSize = $true
+    $btnRefresh = New-Object System.Windows.Forms.Button
+    $btnRefresh.Text = '刷新'
+    $btnRefresh.AutoSize = $true
+    $panel.Controls.AddRange(@($btnKill, $btnRefresh))
+
+    # 重新填充列表；查询失败时弹窗，窗口保持打开
+    $fill = {
+        $list.Items.Clear()
+        try {
+            foreach ($p in Get-GpuComputeProcesses) {
+                $item = New-Object System.Windows.Forms.ListViewItem([string]$p.Pid)
+                [void]$item.SubItems.Add([string]$p.Name)
+                [void]$item.SubItems.Add([string]$p.MiB)
+                [void]$list.Items.Add($item)
+            }
+        } catch {
+            [void][System.Windows.Forms.MessageBox]::Show($_.Exception.Message, $Title, 'OK', 'Error')
+        }
+    }
+
+    $btnRefresh.add_Click({ & $fill })
+    $btnKill.add_Click({
+        foreach ($item in @($list.SelectedItems)) {
+            try {
+                [void](Stop-GpuComputeProcess ([int]$item.Text))
+            } catch {
+                [void][System.Windows.Forms.MessageBox]::Show($_.Exception.Message, $Title, 'OK', 'Error')
+            }
+        }
+        & $fill
+    })
+    $form.add_Shown({ & $fill })
+
+    $form.Controls.Add($list)
+    $form.Controls.Add($panel)
+    [void]$form.ShowDialog()
+}
+
 if ($SelfTest) {
     try {
         $procs = @(Get-GpuComputeProcesses)
@@ -58,3 +120,5 @@ if ($PSBoundParameters.ContainsKey('KillPid')) {
     exit 0
 }
 
+Show-MainWindow
+exit 0
