@@ -47,14 +47,14 @@ internal static class Program
                 var psi = new ProcessStartInfo
                 {
                     FileName = System.Windows.Forms.Application.ExecutablePath,
-                    Arguments = argLine,
+                    Arguments = (argLine + " -Elevated").Trim(),
                     UseShellExecute = true,
                     Verb = "runas"
                 };
                 Process.Start(psi);
                 Log("elevation requested via runas, exiting launcher");
                 // Exits right after a successful Start without waiting; the elevated copy receives
-                // the same arguments and runs on its own.
+                // the same arguments plus -Elevated, so it does not ask again, and runs on its own.
                 return 0;
             }
             catch (Exception ex)

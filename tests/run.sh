@@ -50,5 +50,14 @@ check "-KillPid GPU 进程退出码 0" [ $rc -eq 0 ]
 sleep 0.5
 check "GPU 进程已结束" gone $gpu
 
+# 非管理员（mono 下的 nobody）无参数启动：只请求一次提升，新副本带 -Elevated 运行
+user=$tmp/user
+mkdir -m 777 "$user"; cp "$exe" "$user/"; chmod o+x "$tmp"
+HOME=$user setpriv --reuid=nobody --regid=nogroup --clear-groups env -u DISPLAY mono "$user/GpuMemTool.exe"
+sleep 2; pkill -f "$user/GpuMemTool.exe"; sleep 0.5; pkill -f "$user/GpuMemTool.exe"
+log=$user/.local/share/GpuMemTool/launcher.log
+check "非管理员只请求一次提升" [ "$(grep -c 'elevation requested' "$log")" -eq 1 ]
+check "提升后的副本带 -Elevated" grep -q 'flagged=True' "$log"
+
 echo "$passed passed, $failed failed"
 [ $failed -eq 0 ]
